@@ -14,7 +14,7 @@ namespace DorsaZa {
             var ni = new System.Windows.Forms.NotifyIcon
             {
                 Text = "OG:BG 启动器",
-                Icon = System.Drawing.Icon.ExtractAssociatedIcon(System.Reflection.Assembly.GetEntryAssembly().ManifestModule.Name),
+                Icon = System.Drawing.Icon.ExtractAssociatedIcon(System.Reflection.Assembly.GetEntryAssembly().Location),
                 ContextMenuStrip = new System.Windows.Forms.ContextMenuStrip()
                 {
                     Items = { new System.Windows.Forms.ToolStripMenuItem("退出启动器", null, ExitFromTray) }

@@ -146,7 +146,7 @@ namespace DorsaZa
 
         private void updateCheckTimerTick(object? sender, EventArgs e)
         {
-            CheckForGameUpdate();
+            if (config.gameIsInstalled && File.Exists(config.gameInstall + "\\hashes.json")) CheckForGameUpdate();
         }
         
         private void UpdatePage()
@@ -227,8 +227,12 @@ namespace DorsaZa
                     }
                 }
 
+                timer.Stop();
                 ToggleDownloadBarVisibility(false);
                 updateCheckTimer.Start();
+                downloadedAmount = 0;
+                downloadSpeed = 0;
+                totalDownloadSize = 0;
                 config.gameIsInstalled = true;
                 uninstallGameBtn.IsEnabled = true;
                 repairGameBtn.IsEnabled = true;
@@ -258,6 +262,8 @@ namespace DorsaZa
                 catch (Exception ex)
                 {
                     ThrowExceptionMessage(ex, "游戏已崩溃！这通常可能由于你修改了游戏的某些文件，建议尝试修复游戏文件重试！");
+                    zalsavelProcess = null;
+                    return;
                 }
                 
                 config.lastPlayed = DateTime.Now;
