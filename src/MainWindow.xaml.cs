@@ -108,7 +108,7 @@ namespace DorsaZa
             updateCheckTimer.Tick += updateCheckTimerTick;
             updateCheckTimer.Start();
             
-            if (config.gameIsInstalled && !Directory.EnumerateFileSystemEntries(config.gameInstall).Any())
+            if (config.gameIsInstalled && (!Directory.Exists(config.gameInstall) || !Directory.EnumerateFileSystemEntries(config.gameInstall).Any()))
             {
                 config.gameIsInstalled = false;
             }
@@ -146,7 +146,7 @@ namespace DorsaZa
 
         private void updateCheckTimerTick(object? sender, EventArgs e)
         {
-            if (config.gameIsInstalled && File.Exists(config.gameInstall + "\\hashes.json")) CheckForGameUpdate();
+            if (!downloadInProgress && config.gameIsInstalled && File.Exists(config.gameInstall + "\\hashes.json")) CheckForGameUpdate();
         }
         
         private void UpdatePage()
@@ -206,8 +206,13 @@ namespace DorsaZa
                     {
                         if (!IsInsideInstallFolder(gameHashes[i].path)) continue;
                         Console.WriteLine(gameHashes[i].path);
-                        await DownloadFileAsync(config.webServerIp + "files/" + gameHashes[i].path.Replace("\\", "/"),
-                            config.gameInstall + "\\" + gameHashes[i].path, cancellationToken.Token);
+                        if (!await DownloadFileAsync(config.webServerIp + "files/" + gameHashes[i].path.Replace("\\", "/"),
+                            config.gameInstall + "\\" + gameHashes[i].path, cancellationToken.Token))
+                        {
+                            // A failed or cancelled download ends the install: the same index again takes the cancel branch.
+                            cancellationToken.Cancel();
+                            i--;
+                        }
                     }
                     else
                     {
@@ -239,6 +244,7 @@ namespace DorsaZa
                 gameInstallPathBtn.IsEnabled = true;
                 downloadInProgress = false;
                 UpdateInstallButton();
+                return;
             }
             
             if (downloadInProgress)
@@ -292,7 +298,7 @@ namespace DorsaZa
                 }
             }
             
-            if (updateAvailable & !downloadInProgress)
+            if (updateAvailable & !downloadInProgress & !gameIsRunning)
             {
                 downloadInProgress = true;
                 uninstallGameBtn.IsEnabled = false;
@@ -315,10 +321,12 @@ namespace DorsaZa
                     if (!cancellationToken.IsCancellationRequested)
                     {
                         Console.WriteLine("正在更新: " + filesToUpdate[i].path);
-                        if (IsInsideInstallFolder(filesToUpdate[i].path))
-                            await DownloadFileAsync(config.webServerIp + "files/" + filesToUpdate[i].path.Replace("\\", "/"),
-                                config.gameInstall + "\\" + filesToUpdate[i].path, cancellationToken.Token);
-                        filesToUpdate.Remove(filesToUpdate[i]);
+                        // A failed or cancelled download keeps its file, and the same index again takes the cancel branch.
+                        if (IsInsideInstallFolder(filesToUpdate[i].path) &&
+                            !await DownloadFileAsync(config.webServerIp + "files/" + filesToUpdate[i].path.Replace("\\", "/"),
+                                config.gameInstall + "\\" + filesToUpdate[i].path, cancellationToken.Token))
+                            cancellationToken.Cancel();
+                        else filesToUpdate.Remove(filesToUpdate[i]);
                         i--;
                     }
                     else
@@ -496,8 +504,11 @@ namespace DorsaZa
         
         private async void CheckForGameUpdate()
         {
-            gameHashes = JsonSerializer.Deserialize<List<FileHash>>(await Get(config.webServerIp + "json/hashes.json"));
+            var serverHashes = await Get(config.webServerIp + "json/hashes.json");
+            if (string.IsNullOrEmpty(serverHashes)) return;
+            gameHashes = JsonSerializer.Deserialize<List<FileHash>>(serverHashes);
             localGameHashes = JsonSerializer.Deserialize<List<FileHash>>(File.ReadAllText(config.gameInstall + "\\hashes.json"));
+            filesToUpdate.Clear();
             for (int i = 0; i < gameHashes.Count; i++)
             {
                 if (File.Exists(config.gameInstall + "\\" +
@@ -517,11 +528,11 @@ namespace DorsaZa
             }
         }
         
-        private async Task DownloadFileAsync(string url, string filename, CancellationToken token)
+        private async Task<bool> DownloadFileAsync(string url, string filename, CancellationToken token)
         {
             try
             {
-                var response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, token);
+                using var response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, token);
                 
                 if (File.Exists(AppContext.BaseDirectory + "\\Temp\\" + Path.GetFileName(filename)))
                     File.Delete(AppContext.BaseDirectory + "\\Temp\\" + Path.GetFileName(filename));
@@ -565,8 +576,10 @@ namespace DorsaZa
                     } while (isMoreToRead);
                 }
 
+                Directory.CreateDirectory(Path.GetDirectoryName(filename));
                 File.Copy(AppContext.BaseDirectory + "\\Temp\\" + Path.GetFileName(filename), filename, true);
                 File.Delete(AppContext.BaseDirectory + "\\Temp\\" + Path.GetFileName(filename));
+                return true;
             }
             catch (TaskCanceledException e)
             {
@@ -583,6 +596,7 @@ namespace DorsaZa
             {
                 ThrowExceptionMessage(e);
             }
+            return false;
         }
 
         private void UpdateInstallButton()
@@ -720,8 +734,15 @@ namespace DorsaZa
                     timer.Interval = TimeSpan.FromSeconds(1);
                     timer.Tick += timerTick;
                     timer.Start();
-                    await DownloadFileAsync(config.webServerIp + "launcher/update.zip", AppContext.BaseDirectory + "\\update.zip", cancellationToken.Token);
+                    var downloaded = await DownloadFileAsync(config.webServerIp + "launcher/update.zip", AppContext.BaseDirectory + "\\update.zip", cancellationToken.Token);
                     timer.Stop();
+                    if (!downloaded)
+                    {
+                        ToggleDownloadBarVisibility(false);
+                        downloadedAmount = 0;
+                        totalDownloadSize = 0;
+                        return;
+                    }
                     
                     Process.Start(AppContext.BaseDirectory + "Updater\\Updater.exe");
                     Application.Current.Shutdown();
@@ -737,13 +758,13 @@ namespace DorsaZa
 
         private void startOnBootChecked(object sender, RoutedEventArgs e)
         {
-            var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
+            using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
             key.SetValue("OG:BG Launcher", "\"" + Process.GetCurrentProcess().MainModule.FileName + "\"");
         }
 
         private void startOnBootUnchecked(object sender, RoutedEventArgs e)
         {
-            var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
+            using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
             if (key.GetValueNames().Contains("OG:BG Launcher"))
                 key.DeleteValue("OG:BG Launcher");
         }
