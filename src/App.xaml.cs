@@ -11,7 +11,7 @@ namespace DorsaZa {
 
         protected override void OnStartup(System.Windows.StartupEventArgs e)
         {
-            var ni = new System.Windows.Forms.NotifyIcon
+            trayIcon = new System.Windows.Forms.NotifyIcon
             {
                 Text = "OG:BG 启动器",
                 Icon = System.Drawing.Icon.ExtractAssociatedIcon(System.Reflection.Assembly.GetEntryAssembly().Location),
@@ -21,7 +21,6 @@ namespace DorsaZa {
                 },
                 Visible = true
             };
-            trayIcon = ni;
             trayIcon.Click += TrayLeftClicked;
             // The tray icon is created before base.OnStartup so it exists before the main window
             // loads.

@@ -398,7 +398,7 @@ namespace DorsaZa
                 Console.WriteLine("获取 MD5 哈希值: " + relativePath);
                 
                 installedFiles.Add(new FileHash { path = relativePath, hash = await GetMD5(files[i]) });
-                downloadProgress.Value = (((double)i * 1) / ((double)files.Length * 1)) * 100;
+                downloadProgress.Value = (double)i / files.Length * 100;
             }
 
             for (int i = 0; i < installedFiles.Count; i++)
@@ -542,11 +542,6 @@ namespace DorsaZa
                     throw new Exception($"尝试请求，服务器 HTTP 返回 {response.StatusCode}");
                 }
                 
-                var totalBytes = response.Content.Headers.ContentLength.HasValue
-                    ? response.Content.Headers.ContentLength.Value
-                    : -1L;
-                var canReportProgress = totalBytes != -1;
-
                 using (var stream = await response.Content.ReadAsStreamAsync())
                 {
                     var buffer = new byte[4096];
@@ -562,12 +557,9 @@ namespace DorsaZa
                         }
                         else
                         {
-                            var data = new byte[read];
-                            buffer.ToList().CopyTo(0, data, 0, read);
-                            
                             await using (var fs = new FileStream(AppContext.BaseDirectory + "\\Temp\\" + Path.GetFileName(filename), FileMode.Append)) 
                             {
-                                await fs.WriteAsync(data, 0, data.Length);
+                                await fs.WriteAsync(buffer, 0, read);
                             }
                             
                             downloadedAmount += read;
@@ -657,7 +649,7 @@ namespace DorsaZa
 
         private void timerTick(object? state, EventArgs args)
         {
-            downloadProgress.Value = (((double)downloadedAmount * 1) / ((double)totalDownloadSize * 1)) * 100;
+            downloadProgress.Value = (double)downloadedAmount / totalDownloadSize * 100;
 
             if (totalDownloadSize >= 1073741824)
             {
