@@ -134,7 +134,7 @@ namespace DorsaZa
                 }
                 catch (Exception ex)
                 {
-                    ThrowExceptionMessage(ex);
+                    ShowExceptionMessage(ex);
                 }
                 CheckForLauncherUpdate();
                 whatsNewText.Text = gameInfo.whatsNew;
@@ -267,7 +267,7 @@ namespace DorsaZa
                 }
                 catch (Exception ex)
                 {
-                    ThrowExceptionMessage(ex, "游戏已崩溃！这通常可能由于你修改了游戏的某些文件，建议尝试修复游戏文件重试！");
+                    ShowExceptionMessage(ex, "游戏已崩溃！这通常可能由于你修改了游戏的某些文件，建议尝试修复游戏文件重试！");
                     zalsavelProcess = null;
                     return;
                 }
@@ -377,7 +377,7 @@ namespace DorsaZa
             }
             catch (Exception ex)
             {
-                ThrowExceptionMessage(ex);
+                ShowExceptionMessage(ex);
             }
             var installedFiles = new List<FileHash>();
             var installedFilesPaths = new List<string>();
@@ -493,7 +493,7 @@ namespace DorsaZa
                 }
                 catch (Exception ex)
                 {
-                    ThrowExceptionMessage(ex);
+                    ShowExceptionMessage(ex);
                 }
                 config.gameIsInstalled = false;
                 uninstallGameBtn.IsEnabled = false;
@@ -581,12 +581,12 @@ namespace DorsaZa
                 }
                 else
                 {
-                    ThrowExceptionMessage(e);
+                    ShowExceptionMessage(e);
                 }
             }
             catch (Exception e)
             {
-                ThrowExceptionMessage(e);
+                ShowExceptionMessage(e);
             }
             return false;
         }
@@ -850,7 +850,7 @@ namespace DorsaZa
             }
         }
         
-        private static void ThrowExceptionMessage(Exception ex, string customMessage = "") 
+        private static void ShowExceptionMessage(Exception ex, string customMessage = "") 
         {
             var trace = new StackTrace(ex, true);
             var frame = trace.GetFrame(trace.FrameCount - 1);
