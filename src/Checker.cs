@@ -18,9 +18,9 @@ namespace DorsaZa
         public string path { get; set; }
         public string hash { get; set; }
         /// <summary>
-        /// Int64 holds file sizes above 2,147,483,647 bytes, which an int cannot.
+        /// A long holds file sizes above 2,147,483,647 bytes, which an int cannot.
         /// </summary>
-        public System.Int64 size { get; set; }
+        public long size { get; set; }
     }
     class GameInfo
     {

@@ -21,9 +21,9 @@ namespace DorsaZa.Tests
                 using (var writer = new StreamWriter(zip.CreateEntry("new.txt").Open())) writer.Write("new");
             }
             // Stands in for the launcher that the updater starts again: it leaves a mark.
-            var stand = Path.Combine(launcher, "DorsaZa.exe");
-            File.WriteAllText(stand, "#!/bin/sh\ntouch \"$(dirname \"$0\")/started\"\n");
-            File.SetUnixFileMode(stand, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            var launcherExe = Path.Combine(launcher, "DorsaZa.exe");
+            File.WriteAllText(launcherExe, "#!/bin/sh\ntouch \"$(dirname \"$0\")/started\"\n");
+            File.SetUnixFileMode(launcherExe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 
             using (var process = Process.Start("dotnet", new[] { Path.Combine(updater, "Updater.dll") }))
             {
